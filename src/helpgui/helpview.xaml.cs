@@ -117,7 +117,7 @@ namespace torneTec.SessionManagerGUI.HelpGUI
 			if (e.Uri != null && !string.IsNullOrEmpty(e.Uri.OriginalString))
 			{
 				var uri = e.Uri.AbsoluteUri;
-				Process.Start(new ProcessStartInfo(uri));
+				Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
 				e.Handled = true;
 			}
 		}

@@ -1,5 +1,4 @@
 using System;
-using torneTec.SessionManagerInterfaces.InstallationSet;
 
 namespace torneTec.SessionManagerGUI.FileAccessor
 {

@@ -4,7 +4,6 @@ using System.Windows;
 
 using torneTec.Common._torneTecManagedWrapper;
 using torneTec.SessionManagerGUI.UserMessages;
-using SessionManager.Model;
 namespace torneTec.SessionManagerGUI.FileAccessor
 {
   public class InstallationKeyFileAccessor

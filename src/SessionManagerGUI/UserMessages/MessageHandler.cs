@@ -89,7 +89,7 @@ namespace torneTec.SessionManagerGUI.UserMessages
         /// </summary>
         /// <param name="message">The message which will be written to the log.</param>
         /// <param name="error">Indicates whether the message describes an error. Error and <c>message</c> information will help debugging.</param>
-        public void WriteToLog(string message, bool error)
+        public void WriteToLog(string message, bool error = false)
         {
             if (error)
                 logger.LogError(message);
@@ -108,7 +108,7 @@ namespace torneTec.SessionManagerGUI.UserMessages
         /// <param name="icon">The MessageBoxImage.</param>
         /// <param name="error">Indicates if the message is an error.</param>
         /// <returns>The userfeedback.</returns>
-        public MessageBoxResult WriteToLogAndDisplay(string message, string caption, MessageBoxButton msgBoxBtn, MessageBoxImage icon, bool error)
+        public MessageBoxResult WriteToLogAndDisplay(string message, string caption, MessageBoxButton msgBoxBtn, MessageBoxImage icon, bool error = false)
         {
 
             MessageBoxResult result = MessageBox.Show(message, caption, msgBoxBtn, icon);
@@ -119,7 +119,7 @@ namespace torneTec.SessionManagerGUI.UserMessages
                     
         internal void ShowTrace()
         {
-            Process.Start(logger.LogFilePath);
+            Process.Start(new ProcessStartInfo(logger.LogFilePath) { UseShellExecute = true });
         }
         
     }

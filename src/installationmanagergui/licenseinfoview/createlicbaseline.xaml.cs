@@ -1,4 +1,3 @@
-using torneTec.SessionManagerInterfaces.Licensing;
 using System.Windows;
 using System.Windows.Controls;
 using torneTec.SessionManagerGUI.UserMessages;

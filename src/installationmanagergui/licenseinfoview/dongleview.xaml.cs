@@ -1,6 +1,4 @@
-using torneTec.Sessionmanager.Implementation.Licensing;
 using System.Collections.ObjectModel;
-using torneTec.SessionManagerInterfaces.Licensing;
 using System.Windows;
 using torneTec.SessionManagerGUI.UserMessages;
 

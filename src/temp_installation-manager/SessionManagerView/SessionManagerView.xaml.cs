@@ -19,7 +19,6 @@ using torneTec.SessionManagerGUI.UserMessages;
 using torneTec.SessionManagerGUI.Properties;
 
 using torneTec.Common.Matlab;
-using torneTec.SessionManagerGUI.MatlabIntegration;
 
 using torneTec.SessionManagerGUI.Utils;
 

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.IO;
-using DevExpress.Xpf.Editors;
 
 namespace torneTec.SessionManagerGUI.LicenseInfoView
 {

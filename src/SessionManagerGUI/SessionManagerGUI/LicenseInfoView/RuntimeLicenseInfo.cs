@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 
-using torneTec.SessionManagerGUI.ViewModel;
-using torneTec.SessionManagerGUI.Model;
 using torneTec.SessionManagerGUI.FileAccessor;
 using torneTec.SessionManagerGUI.UserMessages;
 using System.IO;

@@ -11,30 +11,6 @@ using torneTec.SessionManagerGUI.Properties;
 namespace torneTec.SessionManagerGUI.SessionManagerView
 {
     /// <summary>
-    /// Interface for the TornetecClassicIntegrator
-    /// </summary>
-    public interface ITornetecClassicIntegrator
-    {
-        #region Methods
-        /// <summary>
-        /// Integrates the Current Installation set
-        /// </summary>
-        void Integrate();
-
-        /// <summary>
-        /// Checks if the current installation set is integrated before
-        /// </summary>
-        /// <returns>True, if it is integrated, false otherwise.</returns>
-        bool IsIntegrated();
-
-        /// <summary>
-        /// Disintegrates the Current Installation set
-        /// </summary>
-        void Disintegrate();
-        #endregion
-    }
-
-    /// <summary>
     /// Integrator that links the TargetLink installation set into the classic installation.
     /// </summary>
     public class TlTornetecClassicIntegrator : ITornetecClassicIntegrator

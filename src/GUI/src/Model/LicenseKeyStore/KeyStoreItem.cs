@@ -7,7 +7,6 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore {
     using System;
     using System.Xml;
     using System.ComponentModel;
-    using torneTec.Compatibility;
     using System.Security.Cryptography;
     using System.Collections.Generic;
     using System.Text;

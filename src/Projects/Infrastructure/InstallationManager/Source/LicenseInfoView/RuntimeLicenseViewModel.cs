@@ -423,7 +423,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             bool retVal = true;
             foreach (KeyStoreItem item in keyStoreItems)
             {
-                if (item.Valid && item.Kind == KeyStoreItem.KeyStoreItemKind.RuntimeDsp)
+                if (item.Valid && item.Kind == FileKind.RuntimeFile)
                 {
                     RenewLicensesByFileImpl(item.LocalFullPath.FullName);
                 }

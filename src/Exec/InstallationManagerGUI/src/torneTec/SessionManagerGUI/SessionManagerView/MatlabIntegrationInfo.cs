@@ -86,7 +86,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             set
             {
                 this.isCheckBoxEnabled = value;
-                this.OnPropertyChanged("IsCheckBoxEnabled");
+                this.OnPropertyChanged("IsMatlabInstallationConnectable");
             }
         }
         #endregion bool IsMatlabInstallationConnectable

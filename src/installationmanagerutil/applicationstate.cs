@@ -110,11 +110,8 @@ namespace torneTec.SessionManagerGUI
                 else if (arg == "-pfv")
                 {
                     AppStartupView = ManagerViews.ProgramFaultView;
-                    if (i + 1 < args.Length && !args[i + 1].StartsWith("-"))
-                    {
-                        ProgramFaultFileName = args[++i];
-                    }
-                    else
+                    ProgramFaultFileName = (i + 1 < args.Length && !args[i + 1].StartsWith("-")) ? args[++i] : string.Empty;
+                    if (ProgramFaultFileName.Length == 0)
                     {
                         MessageHandler.GetInstance().WriteToLog("No program fault file given after -pfv.", true);
                     }

@@ -406,7 +406,7 @@ namespace DevExpress.Xpf.Grid
             Grid.Loaded += (s, e) => BuildColumns();
             Grid.BeginningEdit += Grid_BeginningEdit;
             Grid.CellEditEnding += Grid_CellEditEnding;
-            Grid.SelectionChanged += (s, e) =>
+            Grid.CurrentCellChanged += (s, e) =>
             {
                 if (View != null)
                 {
@@ -580,7 +580,8 @@ namespace DevExpress.Xpf.Grid
 
         private void Grid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
         {
-            editOldValue = FocusedField(e.Row.Item);
+            ColumnBase column = AllColumns.FirstOrDefault(c => c.GridColumn == e.Column);
+            editOldValue = column == null ? null : ReadField(e.Row.Item, column.FieldName);
             if (View != null && !View.RaiseShowingEditor())
             {
                 e.Cancel = true;
@@ -606,12 +607,6 @@ namespace DevExpress.Xpf.Grid
             View.RaiseCellValueChanging(oldValue, newValue);
             Dispatcher.BeginInvoke(new Action(() => View.RaiseCellValueChanged(oldValue, newValue)),
                 System.Windows.Threading.DispatcherPriority.Background);
-        }
-
-        private object FocusedField(object row)
-        {
-            ColumnBase column = AllColumns.FirstOrDefault(c => c.GridColumn == Grid.CurrentColumn);
-            return column == null ? null : ReadField(row, column.FieldName);
         }
     }
 

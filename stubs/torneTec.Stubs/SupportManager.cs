@@ -113,9 +113,9 @@ namespace torneTec.SupportManager
             public IList<ISupportInformationWrapper> Items { get; private set; }
         }
 
-        private class GeneralGroup : IGeneralSupportInformation
+        private class Group : ISupportInformationGroup
         {
-            public GeneralGroup(string name, IList<object> items)
+            public Group(string name, IList<object> items)
             {
                 Name = name;
                 Items = items;
@@ -125,16 +125,20 @@ namespace torneTec.SupportManager
             public IList<object> Items { get; private set; }
         }
 
-        private class InstallationSetGroup : IInstallationSetSupportInformation
+        private class GeneralGroup : Group, IGeneralSupportInformation
+        {
+            public GeneralGroup(string name, IList<object> items)
+                : base(name, items)
+            {
+            }
+        }
+
+        private class InstallationSetGroup : Group, IInstallationSetSupportInformation
         {
             public InstallationSetGroup(string name, IList<object> items)
+                : base(name, items)
             {
-                Name = name;
-                Items = items;
             }
-
-            public string Name { get; private set; }
-            public IList<object> Items { get; private set; }
         }
     }
 }

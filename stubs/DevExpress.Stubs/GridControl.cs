@@ -2,7 +2,8 @@
 // A plain grid built on WPF's DataGrid: columns bind their FieldName, show their Header, follow
 // Visible/VisibleIndex/Width/ReadOnly; a grid without columns generates them; focused row and column follow the
 // selection; the cell events are raised from the DataGrid's edit events; grouping and sorting go to the
-// collection view. Group rows are not rows of their own here. Best fit, fixed columns and the column chooser do nothing.
+// collection view. Group rows are not rows of their own here: no row handle is a group row. While an edit event is
+// raised, the focused column and row are the edited cell's. Best fit, fixed columns and the column chooser do nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,17 +21,17 @@ using System.Windows.Markup;
 
 namespace DevExpress.Data
 {
-    public enum ColumnSortOrder { None, Ascending, Descending }
+    public enum ColumnSortOrder { Ascending }
 }
 
 namespace DevExpress.Utils
 {
-    public enum DefaultBoolean { True, False, Default }
+    public enum DefaultBoolean { True }
 }
 
 namespace DevExpress.Xpf.Core
 {
-    public enum BestFitMode { Default, AllRows, VisibleRows, DistinctValues, Smart }
+    public enum BestFitMode { Smart }
 }
 
 namespace DevExpress.Xpf.Grid.TreeList
@@ -47,9 +48,9 @@ namespace DevExpress.Xpf.Grid
     using DevExpress.Data;
     using DevExpress.Xpf.Grid.TreeList;
 
-    public enum BestFitArea { None, Header, Rows, All }
+    public enum BestFitArea { Header }
 
-    public enum FixedStyle { None, Left, Right }
+    public enum FixedStyle { Left }
 
     public class RowData
     {
@@ -77,7 +78,6 @@ namespace DevExpress.Xpf.Grid
 
     public class FocusedRowChangedEventArgs : RoutedEventArgs
     {
-        public object NewRow { get; internal set; }
     }
 
     public delegate void CellValueChangedEventHandler(object sender, CellValueChangedEventArgs e);
@@ -144,7 +144,7 @@ namespace DevExpress.Xpf.Grid
                 sortOrder = value;
                 if (Owner != null)
                 {
-                    Owner.Sort(FieldName, value);
+                    Owner.Sort(FieldName);
                 }
             }
         }
@@ -188,6 +188,11 @@ namespace DevExpress.Xpf.Grid
         public static readonly DependencyProperty IsColumnChooserVisibleProperty =
             DependencyProperty.Register("IsColumnChooserVisible", typeof(bool), typeof(DataViewBase));
 
+        private ColumnBase focusedColumn;
+        private bool raisingEditEvent;
+        private ColumnBase editedColumn;
+        private object editedRow;
+
         internal DataControlBase Owner { get; set; }
 
         public bool ShowGroupPanel
@@ -212,7 +217,14 @@ namespace DevExpress.Xpf.Grid
 
         public object FocusedRow
         {
-            get { return Owner == null ? null : Owner.Grid.SelectedItem; }
+            get
+            {
+                if (raisingEditEvent)
+                {
+                    return editedRow;
+                }
+                return Owner == null ? null : Owner.Grid.SelectedItem;
+            }
             set
             {
                 if (Owner != null)
@@ -232,22 +244,41 @@ namespace DevExpress.Xpf.Grid
             get { return new RowData { Row = FocusedRow }; }
         }
 
+        /// <summary>The edited cell's column while an edit event is raised, else the column of the last current cell.</summary>
         internal ColumnBase FocusedColumnBase
         {
-            get
+            get { return raisingEditEvent ? editedColumn : focusedColumn; }
+        }
+
+        /// <summary>Keeps the column of the current cell; it stays focused when the focus leaves the grid.</summary>
+        internal void KeepFocusedColumn(ColumnBase column)
+        {
+            if (column != null)
             {
-                if (Owner == null || Owner.Grid.CurrentColumn == null)
-                {
-                    return null;
-                }
-                return Owner.AllColumns.FirstOrDefault(c => c.GridColumn == Owner.Grid.CurrentColumn);
+                focusedColumn = column;
+            }
+        }
+
+        /// <summary>Raises an edit event while the edited cell's column and row are the focused ones.</summary>
+        internal void RaiseForCell(ColumnBase column, object row, Action raise)
+        {
+            editedColumn = column;
+            editedRow = row;
+            raisingEditEvent = true;
+            try
+            {
+                raise();
+            }
+            finally
+            {
+                raisingEditEvent = false;
             }
         }
 
         internal abstract void RaiseCellValueChanging(object oldValue, object newValue);
         internal abstract void RaiseCellValueChanged(object oldValue, object newValue);
         internal abstract bool RaiseShowingEditor();
-        internal virtual void RaiseFocusedRowChanged(object row)
+        internal virtual void RaiseFocusedRowChanged()
         {
         }
     }
@@ -320,6 +351,7 @@ namespace DevExpress.Xpf.Grid
         {
             if (Owner != null)
             {
+                Owner.EndEdit();
                 Owner.Grid.Items.Filter = null;
             }
         }
@@ -331,6 +363,7 @@ namespace DevExpress.Xpf.Grid
             {
                 return;
             }
+            Owner.EndEdit();
             var keys = new HashSet<object>(Owner.Grid.Items.SourceCollection.Cast<object>().Select(r => DataControlBase.ReadField(r, KeyFieldName)));
             Owner.Grid.Items.Filter = r =>
             {
@@ -365,11 +398,11 @@ namespace DevExpress.Xpf.Grid
             return !args.Cancel;
         }
 
-        internal override void RaiseFocusedRowChanged(object row)
+        internal override void RaiseFocusedRowChanged()
         {
             if (FocusedRowChanged != null)
             {
-                FocusedRowChanged(this, new FocusedRowChangedEventArgs { NewRow = row });
+                FocusedRowChanged(this, new FocusedRowChangedEventArgs());
             }
         }
 
@@ -410,7 +443,14 @@ namespace DevExpress.Xpf.Grid
             {
                 if (View != null)
                 {
-                    View.RaiseFocusedRowChanged(Grid.SelectedItem);
+                    View.KeepFocusedColumn(ColumnOf(Grid.CurrentColumn));
+                }
+            };
+            Grid.SelectionChanged += (s, e) =>
+            {
+                if (View != null && e.OriginalSource == Grid)
+                {
+                    View.RaiseFocusedRowChanged();
                 }
             };
             Content = Grid;
@@ -439,6 +479,7 @@ namespace DevExpress.Xpf.Grid
 
         public void RefreshData()
         {
+            EndEdit();
             Grid.Items.Refresh();
         }
 
@@ -452,24 +493,10 @@ namespace DevExpress.Xpf.Grid
             return visibleIndex;
         }
 
+        /// <summary>Group headers are not rows here, so no handle is a group row.</summary>
         public bool IsGroupRowHandle(int rowHandle)
         {
-            return rowHandle < 0;
-        }
-
-        public bool IsGroupRowExpanded(int rowHandle)
-        {
-            return true;
-        }
-
-        public int GetChildRowCount(int rowHandle)
-        {
-            return 0;
-        }
-
-        public int GetChildRowHandle(int rowHandle, int childIndex)
-        {
-            return -1;
+            return false;
         }
 
         public int GetRowLevelByRowHandle(int rowHandle)
@@ -479,26 +506,36 @@ namespace DevExpress.Xpf.Grid
 
         public void SortBy(string fieldName)
         {
-            Sort(fieldName, ColumnSortOrder.Ascending);
+            Sort(fieldName);
         }
 
         public void ClearSorting()
         {
+            EndEdit();
             Grid.Items.SortDescriptions.Clear();
         }
 
-        internal void Sort(string fieldName, ColumnSortOrder order)
+        /// <summary>Sorts the rows ascending by the field, in place of an earlier sort by it.</summary>
+        internal void Sort(string fieldName)
         {
+            EndEdit();
             var existing = Grid.Items.SortDescriptions.Where(s => s.PropertyName == fieldName).ToList();
             foreach (var sort in existing)
             {
                 Grid.Items.SortDescriptions.Remove(sort);
             }
-            if (order != ColumnSortOrder.None)
-            {
-                Grid.Items.SortDescriptions.Add(new SortDescription(fieldName,
-                    order == ColumnSortOrder.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending));
-            }
+            Grid.Items.SortDescriptions.Add(new SortDescription(fieldName, ListSortDirection.Ascending));
+        }
+
+        /// <summary>Commits an open edit: the collection view refuses to change during one.</summary>
+        internal void EndEdit()
+        {
+            Grid.CommitEdit(DataGridEditingUnit.Row, true);
+        }
+
+        private ColumnBase ColumnOf(DataGridColumn gridColumn)
+        {
+            return gridColumn == null ? null : AllColumns.FirstOrDefault(c => c.GridColumn == gridColumn);
         }
 
         internal static object ReadField(object row, string fieldName)
@@ -544,7 +581,7 @@ namespace DevExpress.Xpf.Grid
                 Type fieldType = property == null ? typeof(string) : property.PropertyType;
                 var binding = new Binding(column.FieldName)
                 {
-                    Mode = property != null && property.CanWrite ? BindingMode.TwoWay : BindingMode.OneWay,
+                    Mode = property != null && property.GetSetMethod() != null && !column.ReadOnly ? BindingMode.TwoWay : BindingMode.OneWay,
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 };
                 DataGridColumn gridColumn;
@@ -580,11 +617,14 @@ namespace DevExpress.Xpf.Grid
 
         private void Grid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
         {
-            ColumnBase column = AllColumns.FirstOrDefault(c => c.GridColumn == e.Column);
-            editOldValue = column == null ? null : ReadField(e.Row.Item, column.FieldName);
-            if (View != null && !View.RaiseShowingEditor())
+            ColumnBase column = ColumnOf(e.Column);
+            object row = e.Row.Item;
+            editOldValue = column == null ? null : ReadField(row, column.FieldName);
+            if (View != null)
             {
-                e.Cancel = true;
+                bool show = true;
+                View.RaiseForCell(column, row, () => show = View.RaiseShowingEditor());
+                e.Cancel = !show;
             }
         }
 
@@ -604,8 +644,10 @@ namespace DevExpress.Xpf.Grid
                 newValue = ((TextBox)e.EditingElement).Text;
             }
             object oldValue = editOldValue;
-            View.RaiseCellValueChanging(oldValue, newValue);
-            Dispatcher.BeginInvoke(new Action(() => View.RaiseCellValueChanged(oldValue, newValue)),
+            ColumnBase column = ColumnOf(e.Column);
+            object row = e.Row.Item;
+            View.RaiseForCell(column, row, () => View.RaiseCellValueChanging(oldValue, newValue));
+            Dispatcher.BeginInvoke(new Action(() => View.RaiseForCell(column, row, () => View.RaiseCellValueChanged(oldValue, newValue))),
                 System.Windows.Threading.DispatcherPriority.Background);
         }
     }
@@ -637,11 +679,31 @@ namespace DevExpress.Xpf.Grid
 
         public void ClearColumnFilter(GridColumn column)
         {
+            EndEdit();
             Grid.Items.Filter = null;
+        }
+
+        /// <summary>Whether the group expanders are open.</summary>
+        public bool IsGroupRowExpanded(int rowHandle)
+        {
+            return GroupsExpanded;
+        }
+
+        /// <summary>A row has no child rows: the group headers, which hold the rows, are not rows here.</summary>
+        public int GetChildRowCount(int rowHandle)
+        {
+            return 0;
+        }
+
+        /// <summary>As no row has child rows, no child's handle names a row (GetRow answers null).</summary>
+        public int GetChildRowHandle(int rowHandle, int childIndex)
+        {
+            return -1;
         }
 
         public void ClearGrouping()
         {
+            EndEdit();
             Grid.Items.GroupDescriptions.Clear();
             foreach (GridColumn column in Columns)
             {
@@ -651,9 +713,10 @@ namespace DevExpress.Xpf.Grid
 
         public void GroupBy(GridColumn column, ColumnSortOrder sortOrder)
         {
+            EndEdit();
             column.GroupIndex = Grid.Items.GroupDescriptions.Count;
             Grid.Items.GroupDescriptions.Add(new PropertyGroupDescription(column.FieldName));
-            Sort(column.FieldName, sortOrder);
+            Sort(column.FieldName);
         }
 
         public void ExpandAllGroups()

@@ -185,7 +185,14 @@ namespace torneTec.SessionManager
         public void RestoreToFactorySettings()
         {
             Element.SetAttributeValue("Active", (bool?)Element.Attribute("FactoryActive") ?? true);
-            server.Save();
+            if (IsActive)
+            {
+                server.Activated(this);
+            }
+            else
+            {
+                server.Save();
+            }
         }
 
         public void Remove()

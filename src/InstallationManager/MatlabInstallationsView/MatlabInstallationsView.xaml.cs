@@ -708,6 +708,17 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
                 MessageHandler.GetInstance().WriteToLog("Internal: Launching explorer.exe failed.", true);
             }
         }
+
+        /// <summary>
+        /// Selects the list box item when it or one of its buttons gets the keyboard focus, so that the buttons act on their row.
+        /// </summary>
+        /// <param name="sender">the list box item</param>
+        /// <param name="e">the event argument</param>
+        private void SelectCurrentItem(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            ListBoxItem item = (ListBoxItem)sender;
+            item.IsSelected = true;
+        }
         #endregion
 
         /// <summary>

@@ -82,6 +82,37 @@ namespace InstallationManager.Tests
         }
 
         [Fact]
+        public void AnnotationsOfSelectedItemsAndOfZipContentLast()
+        {
+            using (new CommonDataGuard())
+            {
+                KeyStore keyStore = EmptyKeyStore();
+                string folder = TestEnvironment.NewFolder();
+                bool duplicate;
+                string keys = keyStore.Add(Write(Path.Combine(folder, "k"), "keys.dsp", "TL_BASE,3.4,7.4,1425"), out duplicate);
+                Write(Path.Combine(folder, "zip"), "license.dsp", RuntimeLicenseTests.Line("A", "", "#W1"));
+                string zipFile = Path.Combine(folder, "disk.zip");
+                new FastZip().CreateZip(zipFile, Path.Combine(folder, "zip"), false, null);
+                string zip = keyStore.Add(zipFile, out duplicate);
+                KeyDiskViewModel.Add(keyStore.GetById(keys));
+                KeyDiskViewModel.Add(keyStore.GetById(zip));
+
+                KeyDiskViewModel.Table.Single(k => k.Item.Uuid == keys).IsSelected = true;
+                KeyDiskViewModel.SetAnnotationForSelected("applied");
+                KeyDiskViewModel child = KeyDiskViewModel.Table.Single(k => k.HasParent);
+                child.Annotation = "edited";
+                child.SaveChangesToDisk();
+
+                Assert.True(keyStore.ReadKeystoreToCache());
+                Assert.Equal("applied", keyStore.GetById(keys).Annotation);
+                Assert.Equal("edited", keyStore.GetById(zip).Children.Single().Annotation);
+                Assert.Equal(FileKind.ZipFile, keyStore.GetById(zip).Kind);
+                KeyDiskViewModel.Table.Clear();
+                keyStore.Clear();
+            }
+        }
+
+        [Fact]
         public void ImportReplacesTheKeystore()
         {
             using (new CommonDataGuard())

@@ -176,7 +176,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
     internal void SaveChangesToDisk()
     {
-      KeyStore.GetInstance().SaveToFile(Item);
+      KeyStore.GetInstance().SaveToFile(GetRoot(this).Item);
     }
 
     internal static void CollectForClear(KeyDiskViewModel kdvm, List<KeyDiskViewModel> toRemove)
@@ -500,7 +500,10 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
     {
       foreach (KeyDiskViewModel kdvm in Table)
         if (kdvm.IsSelected == true)
+        {
           kdvm.Annotation = annotation;
+          kdvm.SaveChangesToDisk();
+        }
     }
 
     private string dongles = string.Empty;

@@ -99,7 +99,16 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 {
                     StopProgressBar();
                     ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                    NotifyUserActionCompleted("Adding file(s) to Keystore completed.");
+                    if (pe.Error != null)
+                    {
+                        string msg = "Adding file(s) to Keystore failed.";
+                        MessageHandler.GetInstance().WriteExceptionToLog(msg, pe.Error, false);
+                        NotifyUserActionCompleted(msg);
+                    }
+                    else
+                    {
+                        NotifyUserActionCompleted("Adding file(s) to Keystore completed.");
+                    }
                     treeListControlKeyDisk.RefreshData();
                 }
                 );
@@ -197,18 +206,24 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             // lets work async
             try
             {
+                bool success_ex = true;
                 DoWorkAsyncronously(
                     delegate(object ob, DoWorkEventArgs pe)
                     {
                         MessageHandler.GetInstance().WriteToLog(string.Format("Exporting keystore to '{0}'", fileDialog.FileName));
-                        KeyStore.GetInstance().Export(fileDialog.FileName);
+                        success_ex = KeyStore.GetInstance().Export(fileDialog.FileName);
                     },
                     "Exporting Keystore...",
                     delegate(object ob, RunWorkerCompletedEventArgs pe)
                     {
                         StopProgressBar();
                         ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
-                        NotifyUserActionCompleted("Exporting Keystore completed.");
+                        if (pe.Error != null)
+                        {
+                            MessageHandler.GetInstance().WriteExceptionToLog("Exporting Keystore failed.", pe.Error, true);
+                            success_ex = false;
+                        }
+                        NotifyUserActionCompleted(success_ex ? "Exporting Keystore completed." : "Exporting Keystore failed.");
                     });
             }
             catch (Exception ex)
@@ -253,6 +268,12 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 "Importing Keystore...",
                 delegate(object ob, RunWorkerCompletedEventArgs pe)
                 {
+                    if (pe.Error != null)
+                    {
+                        MessageHandler.GetInstance().WriteExceptionToLog("Importing Keystore failed.", pe.Error, true);
+                        success_re = false;
+                    }
+
                     if (KeyStore.GetInstance().ReadKeystoreToCache())
                     {
                         IList<KeyStoreItem> list = KeyStore.GetInstance().Items;
@@ -345,6 +366,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 {
                     StopProgressBar();
                     ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
+                    if (pe.Error != null)
+                    {
+                        MessageHandler.GetInstance().WriteExceptionToLog("Merging license files failed.", pe.Error, true);
+                        success_re = false;
+                    }
 
                     if (success_re)
                     {
@@ -1150,6 +1176,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                     StopProgressBar();
                     ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
+                    if (pe.Error != null)
+                    {
+                        MessageHandler.GetInstance().WriteExceptionToLog("Renewing/Adding licenses by file failed.", pe.Error, true);
+                        success_ed = false;
+                    }
 
                     if (success_ed)
                     {
@@ -1202,6 +1233,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                     StopProgressBar();
                     ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
+                    if (pe.Error != null)
+                    {
+                        MessageHandler.GetInstance().WriteExceptionToLog("Renewing licenses by file failed.", pe.Error, true);
+                        success_rn = false;
+                    }
 
                     if (success_rn)
                     {

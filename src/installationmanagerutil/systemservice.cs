@@ -124,9 +124,13 @@ namespace torneTec.SessionManagerGUI.Utils
             tp.Count = 1;
             tp.Luid = 0;
             tp.Attr = SE_PRIVILEGE_ENABLED;
-            ok = LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid);
-            ok = AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
-            ok = ExitWindowsEx(flg, 0);
+            ok = ok && LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid);
+            ok = ok && AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            ok = ok && ExitWindowsEx(flg, 0);
+            if (!ok)
+            {
+                throw new System.ComponentModel.Win32Exception();
+            }
          }
 
       #endregion  // Static methods

@@ -154,6 +154,15 @@ namespace InstallationManager.Tests
             Assert.Equal(new[] { Line("A", "2030-01-01", "#W1"), Line("B", "", "#W1") }, LicenseLines(set));
             Assert.Equal(new[] { "A", "B" }, RuntimeLicenseViewModel.Table.Select(m => m.LicenseName));
             RuntimeLicenseViewModel.Table.Clear();
+
+            // an installation whose license file lists no license yet
+            var empty = ReadSet(TestEnvironment.NewFolder());
+            Assert.True(RuntimeLicenseViewModel.RenewAndAddLicensesByFile(renewal, empty));
+            RuntimeLicenseViewModel.TriggerUIUpdates();
+
+            Assert.Equal(new[] { Line("A", "2030-01-01", "#W1"), Line("B", "", "#W1") }, LicenseLines(empty));
+            Assert.Equal(new[] { "A", "B" }, RuntimeLicenseViewModel.Table.Select(m => m.LicenseName));
+            RuntimeLicenseViewModel.Table.Clear();
         }
 
         [Fact]

@@ -826,6 +826,13 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                             {
                                 StopProgressBar();
                                 ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
+                                if (workerCompletedEvent.Error != null)
+                                {
+                                    string errMsg = String.Format(Properties.Resources.Msg_DeactivationInstSetFailed, instSet.DisplayName);
+                                    MessageHandler.GetInstance().WriteExceptionToLog(errMsg, workerCompletedEvent.Error, false);
+                                    NotifyUserActionCompleted(errMsg);
+                                    return;
+                                }
                                 UpdateIsActive(instSet, false);
                                 NotifyUserActionCompleted(String.Format(Properties.Resources.Msg_DeactivationInstSetCompleted, instSet.DisplayName));
                             };
@@ -980,6 +987,12 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                             {
                                 StopProgressBar();
                                 ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
+                                if (workerCompletedEvent.Error != null)
+                                {
+                                    MessageHandler.GetInstance().WriteExceptionToLog("Activation of Installation Set: '" + instSet.DisplayName + "' failed.", workerCompletedEvent.Error, false);
+                                    NotifyUserActionCompleted(String.Format(Properties.Resources.Msg_ActivationInstSetFailed, instSet.DisplayName));
+                                    return;
+                                }
                                 UpdateIsActive(instSet, true);
                                 ActivateTornetecHandleMatlabAssociations(instSet);
                                 NotifyUserActionCompleted(String.Format(Properties.Resources.Msg_ActivationInstSetCompleted, instSet.DisplayName));
@@ -1057,6 +1070,15 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                             {
                                 StopProgressBar();
                                 ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
+                                if (workerCompletedEvent.Error != null)
+                                {
+                                    MessageHandler.GetInstance().WriteExceptionToLog(
+                                        string.Format("Restoring factory settings of Installation Set: '{0}' failed.",
+                                            instSet.DisplayName),
+                                        workerCompletedEvent.Error, false);
+                                    NotifyUserActionCompleted("Restoring factory settings of installation set '" + instSet.DisplayName + "' failed. Please contact torneTec support.");
+                                    return;
+                                }
                                 string msg = "Factory settings of installation set '" + instSet.DisplayName + "' have been restored.";
                                 NotifyUserActionCompleted(msg);
                             };
@@ -1154,6 +1176,12 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                             {
                                 StopProgressBar();
                                 ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionSessionManager(true);
+                                if (workerCompletedEvent.Error != null)
+                                {
+                                    MessageHandler.GetInstance().WriteExceptionToLog("Removing the Installation Set: '" + instSet.DisplayName + "' failed.", workerCompletedEvent.Error, false);
+                                    NotifyUserActionCompleted("Removing the installation set '" + instSet.DisplayName + "' failed. Please contact torneTec support.");
+                                    return;
+                                }
                                 ClearCurrentInstallationSet(instSet);
                                 string msg = "The installation set '" + instSet.DisplayName + "' has been removed.";
                                 NotifyUserActionCompleted(msg);

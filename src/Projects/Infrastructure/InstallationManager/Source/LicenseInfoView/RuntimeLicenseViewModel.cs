@@ -612,7 +612,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 }
                 else
                 {
-                    accessor = newLicenseAccessor;
+                    accessor = new RuntimeLicenseFileAccessor();
+                    accessor.TryLoad(licenseFilePath);
                 }
 
                 foreach (RuntimeLicenseItem newLicense in newLicenses)

@@ -993,7 +993,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         private static bool IsRCPAndHILGreaterEqual72(IInstallationSet set)
         {
             bool retVal = false;
-            if (set.Type == InstallationSetKind.HILRCPPLATFORM)
+            if (set.Type == InstallationSetKind.RcpAndHil)
             {
                 retVal = !IsRCPAndHILLess72(set);
             }
@@ -1004,7 +1004,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         private static bool IsRCPAndHILLess72(IInstallationSet set)
         {
             bool retVal = false;
-            if (set.Type == InstallationSetKind.HILRCPPLATFORM)
+            if (set.Type == InstallationSetKind.RcpAndHil)
             {
                 if (set.MajorVersion < 7)
                 {
@@ -1018,7 +1018,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     }
                 }
             }
-            else if (set.Type == InstallationSetKind.RCPPLATFORM)
+            else if (set.Type == InstallationSetKind.Release)
             {
                 retVal = true;
             }

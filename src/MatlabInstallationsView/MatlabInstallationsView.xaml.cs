@@ -146,7 +146,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
             {
                 var matlabIntegrationInfo = this.mlService.CreateMatlabIntegrationInfo();
                 matlabIntegrationInfo.Initialize();
-                var mlInstallations = matlabIntegrationInfo.GetMatlabInstallations(MatlabPlatformFilter.AnyPlatform);
+                var mlInstallations = matlabIntegrationInfo.GetMatlabInstallations(MatlabPlatformFilter.All);
 
                 IInstallService installService;
 

@@ -185,7 +185,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             get
             {
                 bool rtv = false;
-                if (Type == InstallationSetKind.TargetLink || Type == InstallationSetKind.BS)
+                if (Type == InstallationSetKind.TargetLink || Type == InstallationSetKind.TL_BLOCKSET)
                 {
                     if (InstallationSet.MajorVersion < 3)
                     {
@@ -331,7 +331,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     return "Model Compare";
                 case InstallationSetKind.SystemDesk:
                     return "SystemDesk";
-                case InstallationSetKind.BS:
+                case InstallationSetKind.TL_BLOCKSET:
                     return "TargetLink Blockset Standalone";
                 case InstallationSetKind.ControlDeskNextGeneration:
                     return "ControlDesk Next Generation";
@@ -425,9 +425,9 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 switch (installationSet.PlatformType)
                 {
-                    case PlatformType._32_Bit:
+                    case PlatformType.Type32Bit:
                         return "32 Bit";
-                    case PlatformType._64_Bit:
+                    case PlatformType.Type64Bit:
                         return "64 Bit";
                 }
                 return "--";
@@ -465,7 +465,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     }                    
                 case InstallationSetKind.TargetLink:
                 case InstallationSetKind.ModelCompare:
-                case InstallationSetKind.BS:
+                case InstallationSetKind.TL_BLOCKSET:
                     return ActiveToTextForTlAndMoc();
             }
 

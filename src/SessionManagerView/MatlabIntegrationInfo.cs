@@ -253,11 +253,11 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             bool isContinueOperationWithSelectedDLLChange = true;
 
             System.Collections.Generic.IEnumerable<string> supportedMatlabVersions = null;
-            if (this.InstallationSet.InstallationSet.PlatformType == PlatformType.Native32Bit)
+            if (this.InstallationSet.InstallationSet.PlatformType == PlatformType.Type32Bit)
             {
                 supportedMatlabVersions = this.InstallationSet.InstallationSet.SupportedMatlabVersions32Bit;
             }
-            else if (this.InstallationSet.InstallationSet.PlatformType == PlatformType.Native64Bit)
+            else if (this.InstallationSet.InstallationSet.PlatformType == PlatformType.Type64Bit)
             {
                 supportedMatlabVersions = this.InstallationSet.InstallationSet.SupportedMatlabVersions64Bit;
             }

@@ -245,12 +245,12 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
             TornetecClassicInfos.Clear();
 
-            if (instSet.Type == InstallationSetKind.TL_BASE || instSet.Type == InstallationSetKind.TL_BLOCKSET 
-                || instSet.Type == InstallationSetKind.MODEL_COMPARE)
+            if (instSet.Type == InstallationSetKind.TargetLink || instSet.Type == InstallationSetKind.TL_BLOCKSET 
+                || instSet.Type == InstallationSetKind.ModelCompare)
             {
                 foreach (IInstallationSet iSet in SessionManager.InstallationSets)
                 {
-                    if (iSet.Type == InstallationSetKind.torneTec)
+                    if (iSet.Type == InstallationSetKind.Release)
                     {
                         TornetecClassicInfo dClassicInfo = new TornetecClassicInfo(iSet, instSet);
                         TornetecClassicInfos.Add(dClassicInfo);
@@ -415,7 +415,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 foreach (IInstallationSet iSet in SessionManager.InstallationSets)
                 {
-                    if (iSet.Type == InstallationSetKind.torneTec && iSet.IsActive)
+                    if (iSet.Type == InstallationSetKind.Release && iSet.IsActive)
                     {
                         iSetActiveTornetec = iSet;
                         break;
@@ -521,7 +521,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     {
                         switch (mInfo.InstallationSet.Type)
                         {
-                            case InstallationSetKind.MODEL_COMPARE:
+                            case InstallationSetKind.ModelCompare:
                                 if (ContainsModelCompare(iSetActiveTornetec))
                                 {
                                     if (string.Compare(mInfo.MatlabRootDirectory, associatedMatlab, true) == 0)
@@ -530,7 +530,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                                     }
                                 }
                                 break;
-                            case InstallationSetKind.TL_BASE:
+                            case InstallationSetKind.TargetLink:
                                 if (ContainsTargetLink(iSetActiveTornetec))
                                 {
                                     if (string.Compare(mInfo.MatlabRootDirectory, associatedMatlab, true) == 0)
@@ -689,15 +689,15 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         {
             switch (instSet.InstallationSet.Type)
             {
-                case InstallationSetKind.torneTec:
+                case InstallationSetKind.Release:
                 case InstallationSetKind.TORNETEC_CLASSIC:
-                case InstallationSetKind.TL_BASE:
-                case InstallationSetKind.MODEL_COMPARE:
+                case InstallationSetKind.TargetLink:
+                case InstallationSetKind.ModelCompare:
                 case InstallationSetKind.TL_BLOCKSET:
-                case InstallationSetKind.RCP_HIL:
+                case InstallationSetKind.RcpAndHil:
                     tabItem_MatlabIntegration.Visibility = Visibility.Visible;
                 break;
-                case InstallationSetKind.PYTHON:
+                case InstallationSetKind.PythonExtension:
                     if (!instSet.IsPyExtLess12)
                     {
                         tabItem_MatlabIntegration.Visibility = Visibility.Visible;
@@ -707,7 +707,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         tabItem_MatlabIntegration.Visibility = Visibility.Hidden;
                     }
                     break;
-                case InstallationSetKind.RTS:
+                case InstallationSetKind.AUD:
                     if (!instSet.IsAUDLess35)
                     {
                         tabItem_MatlabIntegration.Visibility = Visibility.Visible;
@@ -727,8 +727,8 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
         {
             switch (instSet.InstallationSet.Type)
             {
-                case InstallationSetKind.MODEL_COMPARE:
-                case InstallationSetKind.TL_BASE:
+                case InstallationSetKind.ModelCompare:
+                case InstallationSetKind.TargetLink:
                     if (instSet.IsMOCLess22 || instSet.IsTLLess33)
                     {
                         tabItem_TornetecIntegration.Visibility = Visibility.Visible;
@@ -1432,7 +1432,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
         private void ApplyToRelatedInstallationSets(InstallationSetInfo info, HandleMatlabAssociation func) 
         {
-            if (info.InstallationSet.Type != InstallationSetKind.torneTec)
+            if (info.InstallationSet.Type != InstallationSetKind.Release)
             {
                 return;
             }
@@ -1461,7 +1461,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                         iSetMatlabRelated = root2InstallationSet[instSetTmp];
                         switch (iSetMatlabRelated.Type)
                         {
-                            case InstallationSetKind.TL_BASE:
+                            case InstallationSetKind.TargetLink:
                                 if (!ContainsTargetLink(info.InstallationSet))
                                 {
                                     continue;
@@ -1473,7 +1473,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                                     continue;
                                 }
                                 break;
-                            case InstallationSetKind.MODEL_COMPARE:
+                            case InstallationSetKind.ModelCompare:
                                 if (!ContainsModelCompare(info.InstallationSet))
                                 {
                                     continue;

@@ -14,11 +14,11 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 		internal TornetecClassicInfo(IInstallationSet installationSet, InstallationSetInfo currentInstSet)
 		{
 			InstallationSet = installationSet;
-			if (currentInstSet.Type == InstallationSetKind.TrueTimeDp || currentInstSet.Type == InstallationSetKind.Simscape)
+			if (currentInstSet.Type == InstallationSetKind.TargetLink || currentInstSet.Type == InstallationSetKind.TL_BLOCKSET)
 			{
 				integrator = new TlTornetecClassicIntegrator(installationSet, currentInstSet);
 			}
-			else if (currentInstSet.Type == InstallationSetKind.RealTimeDp)
+			else if (currentInstSet.Type == InstallationSetKind.ModelCompare)
 			{
 				integrator = new MocTornetecClassicIntegrator(installationSet, currentInstSet);
 			}

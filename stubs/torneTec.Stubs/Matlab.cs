@@ -13,8 +13,7 @@ namespace torneTec.Common.Matlab
 {
     public enum MatlabPlatformFilter
     {
-        All,
-        AnyPlatform = All
+        All
     }
 
     /// <summary>

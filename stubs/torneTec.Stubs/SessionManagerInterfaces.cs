@@ -7,7 +7,7 @@ using torneTec.SessionManagerInterfaces.Enums;
 namespace torneTec.SessionManagerInterfaces.Enums
 {
     /// <summary>
-    /// Kind of an installation set. Names that mean one kind are aliases of one value.
+    /// Kind of an installation set.
     /// </summary>
     public enum InstallationSetKind
     {
@@ -15,29 +15,17 @@ namespace torneTec.SessionManagerInterfaces.Enums
         Development,
         Application,
         Release,
-        torneTec = Release,
-        RCPPLATFORM = Release,
         RcpAndHil,
-        RCP_HIL = RcpAndHil,
-        HILRCPPLATFORM = RcpAndHil,
         TargetLink,
-        TL_BASE = TargetLink,
-        TrueTimeDp = TargetLink,
         ModelCompare,
-        MODEL_COMPARE = ModelCompare,
-        RealTimeDp = ModelCompare,
-        BS,
-        TL_BLOCKSET = BS,
-        Simscape = BS,
+        TL_BLOCKSET,
         SystemDesk,
         ControlDeskNextGeneration,
         RealTimeTesting,
         Proto,
         SimulatorOffline,
         AUD,
-        RTS = AUD,
         PythonExtension,
-        PYTHON = PythonExtension,
         HilApiDotNet,
         TORNETEC_CLASSIC
     }
@@ -49,11 +37,7 @@ namespace torneTec.SessionManagerInterfaces.Enums
     {
         Unknown,
         Type32Bit,
-        Native32Bit = Type32Bit,
-        _32_Bit = Type32Bit,
-        Type64Bit,
-        Native64Bit = Type64Bit,
-        _64_Bit = Type64Bit
+        Type64Bit
     }
 
     /// <summary>

@@ -20,13 +20,13 @@ namespace InstallationManager.Tests
         {
             string folder = TestEnvironment.NewFolder();
             var server = TestEnvironment.StartSessionManager(folder,
-                TestEnvironment.Set(Path.Combine(folder, "tl"), "TL_BASE", "3.2"),
+                TestEnvironment.Set(Path.Combine(folder, "tl"), "TargetLink", "3.2"),
                 TestEnvironment.Set(Path.Combine(folder, "bs"), "TL_BLOCKSET", "3.3"),
-                TestEnvironment.Set(Path.Combine(folder, "hil71"), "RCP_HIL", "7.1"),
-                TestEnvironment.Set(Path.Combine(folder, "hil72"), "HILRCPPLATFORM", "7.2"),
-                TestEnvironment.Set(Path.Combine(folder, "classic"), "torneTec", "6.5"),
-                TestEnvironment.Set(Path.Combine(folder, "moc"), "MODEL_COMPARE", "2.2"),
-                TestEnvironment.Set(Path.Combine(folder, "py"), "PYTHON", "1.1"));
+                TestEnvironment.Set(Path.Combine(folder, "hil71"), "RcpAndHil", "7.1"),
+                TestEnvironment.Set(Path.Combine(folder, "hil72"), "RcpAndHil", "7.2"),
+                TestEnvironment.Set(Path.Combine(folder, "classic"), "Release", "6.5"),
+                TestEnvironment.Set(Path.Combine(folder, "moc"), "ModelCompare", "2.2"),
+                TestEnvironment.Set(Path.Combine(folder, "py"), "PythonExtension", "1.1"));
             var infos = server.InstallationSets.Select(Info).ToDictionary(i => Path.GetFileName(i.RootDirectory));
 
             Assert.Equal("TargetLink", infos["tl"].CategoryDisplayName);

@@ -23,7 +23,7 @@ namespace torneTec.SessionManagerGUI.HelpGUI
 
 		private const string propertyNameTitle = "Title";
 		private const string propertyNameDescription = "Description";
-		private const string propertyNameProduct = "KeyName";
+		private const string propertyNameProduct = "Product";
 		private const string propertyNameCopyright = "Copyright";
 		private const string propertyNameCompany = "Company";
 
@@ -31,7 +31,7 @@ namespace torneTec.SessionManagerGUI.HelpGUI
 		private const string xPathTitle = xPathRoot + "Title";
 		private const string xPathVersion = xPathRoot + "Version";
 		private const string xPathDescription = xPathRoot + "Description";
-		private const string xPathProduct = xPathRoot + "KeyName";
+		private const string xPathProduct = xPathRoot + "Product";
 		private const string xPathCopyright = xPathRoot + "Copyright";
 		private const string xPathCompany = xPathRoot + "Company";
 		private const string xPathLink = xPathRoot + "Link";

@@ -188,11 +188,11 @@ namespace torneTec.SessionManagerGUI
                     }
                 }
 
-                var GuiList2 = from c in XElement.Load(listOfExecutables).Elements("Executable")
+                var GuilessList = from c in XElement.Load(listOfExecutables).Elements("Executable")
                                where c.Attribute("Kind").Value == "GUIless"
                                select c;
                 var GuilessApps = ApplicationState.GetInstance().ExecutablesWithoutGUI;
-                foreach (XElement item in GuiList2)
+                foreach (XElement item in GuilessList)
                 {
                     string name = item.Attribute("Name").Value;
                     if (string.Compare(name, installationManagerName, ignoreCase: true) != 0)

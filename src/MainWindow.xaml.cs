@@ -11,7 +11,6 @@ using torneTec.SessionManagerGUI.MatlabInstallationsView;
 using torneTec.SessionManagerGUI.SessionManagerView;
 using torneTec.SessionManagerGUI.SupportWizardGUI;
 using torneTec.SessionManagerGUI.UserMessages;
-using d = torneTec;
 using torneTec.SessionManagerGUI.Utils;
 using Properties = torneTec.SessionManagerGUI.Properties;
 
@@ -23,8 +22,8 @@ namespace SessionManagerGUI
     public partial class MainWindow : Window
     {
         public string AdminModeAvailableMsg { get; private set; }
-        public d.SessionManagerInterfaces.ISessionManager SessionManager { get; private set; }
-        public d.SupportManager.ISupportManager SupportManager { get; private set; }
+        public torneTec.SessionManagerInterfaces.ISessionManager SessionManager { get; private set; }
+        public torneTec.SupportManager.ISupportManager SupportManager { get; private set; }
 
         private LicenseInfoView licenseInfoView;
         private MatlabInstallationsView matlabInstallationsView;

@@ -124,9 +124,9 @@ namespace torneTec.SessionManagerGUI.FileAccessor
                }
            }
 
-           foreach(var keyvaluepair in duplicateLicenses)
+           foreach(var duplicate in duplicateLicenses)
            {
-               items.Remove(keyvaluepair); 
+               items.Remove(duplicate); 
             }
        }
 

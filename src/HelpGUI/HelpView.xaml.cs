@@ -274,8 +274,8 @@ namespace torneTec.SessionManagerGUI.HelpGUI
 			Object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(T), false);
 			if (attributes.Length > 0)
 			{
-				T aboutword = (T)attributes[0];
-				PropertyInfo propInfo = aboutword.GetType().GetProperty(propertyName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+				T attribute = (T)attributes[0];
+				PropertyInfo propInfo = attribute.GetType().GetProperty(propertyName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
 				if (propInfo != null)
 				{
 					returnValue = propInfo.GetValue(attributes[0], null) as String;

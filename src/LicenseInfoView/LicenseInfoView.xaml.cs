@@ -321,17 +321,17 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             if (collidedKeyDisks.Count > 0)
             {
                 collidedKeyDisks.Sort();
-                StringBuilder sb1 = new StringBuilder();
-                sb1.AppendLine();
+                StringBuilder sb = new StringBuilder();
+                sb.AppendLine();
                 foreach (string keyname in collidedKeyDisks)
                 {
-                    sb1.AppendLine(keyname);
+                    sb.AppendLine(keyname);
                 }
-                sb1.AppendLine();
-                sb1.AppendLine(Properties.Resources.LicView_Merge_2);
+                sb.AppendLine();
+                sb.AppendLine(Properties.Resources.LicView_Merge_2);
 
                 MessageBoxResult result = MessageHandler.GetInstance().WriteToLogAndDisplay(
-                    string.Format(Properties.Resources.LicView_Merge_1, sb1.ToString()),
+                    string.Format(Properties.Resources.LicView_Merge_1, sb.ToString()),
                     Properties.Resources.IM_CaptionInstallationManager, MessageBoxButton.OKCancel, MessageBoxImage.Information);
 
                 if (result != MessageBoxResult.OK)
@@ -991,11 +991,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             if (focusedColumn.FieldName == "IsSelected")
             {
                 Nullable<bool> isChecked = e.Value as Nullable<bool>;
-                Nullable<bool> isSelected = e.OldValue as Nullable<bool>;
+                Nullable<bool> oldValue = e.OldValue as Nullable<bool>;
 
                 Nullable<bool> newValue = e.Value as Nullable<bool>;
 
-                UpdateSelectionState(kdvm, isChecked, isSelected, newValue);
+                UpdateSelectionState(kdvm, isChecked, oldValue, newValue);
             }
 
         }
@@ -1804,8 +1804,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             rlb.Owner = Application.Current.MainWindow;
             rlb.Title = Properties.Resources.IM_CaptionInstallationManager;
 
-            bool? x = rlb.ShowDialog();
-            if (x.HasValue && x.Value == true)
+            bool? result = rlb.ShowDialog();
+            if (result.HasValue && result.Value == true)
             {
                 RuntimeLicenseViewModel.RefreshForRestore();
             }

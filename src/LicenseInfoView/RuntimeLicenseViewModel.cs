@@ -261,8 +261,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 return null;
             }
 
-            bool retVal = true;
-            bool retVal2 = true;
+            bool allSelected = true;
+            bool noneSelected = true;
             foreach (RuntimeLicenseViewModel model in table)
             {
                 if (model == rtlvm)
@@ -270,11 +270,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     // new value of the control who raised the event
                     if (newValue.Value == true)
                     {
-                        retVal2 = false;
+                        noneSelected = false;
                     }
                     else
                     {
-                        retVal = false;
+                        allSelected = false;
                     }
                 }
                 else
@@ -286,26 +286,26 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                     if (model.IsSelected.Value == true)
                     {
-                        retVal2 = false;
+                        noneSelected = false;
                     }
                     else
                     {
-                        retVal = false;
+                        allSelected = false;
                     }
                 }
-                if (!retVal && !retVal2)
+                if (!allSelected && !noneSelected)
                 {
                     return null;
                 }
             }
 
-            return retVal;
+            return allSelected;
         }
         
         internal static bool? UpdateSelectAllRuntimeLic()
         {
-            bool retVal = true;
-            bool retVal2 = true;
+            bool allSelected = true;
+            bool noneSelected = true;
             foreach (RuntimeLicenseViewModel model in table)
             {
                 if (model.IsSelected == null)
@@ -315,19 +315,19 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
 
                 if (model.IsSelected.Value == true)
                 {
-                    retVal2 = false;
+                    noneSelected = false;
                 }
                 else
                 {
-                    retVal = false;
+                    allSelected = false;
                 }
-                if (!retVal && !retVal2)
+                if (!allSelected && !noneSelected)
                 {
                     return null;
                 }
             }
 
-            return retVal;
+            return allSelected;
         }
 
         internal static void RemoveSelectedLicenses()
@@ -646,10 +646,10 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             string type, 
             string expDate)
         {
-            Dictionary<string, RuntimeLicenseViewModel> map2 = DemandExpDateMap(map, licenseName, version, licenseID, type);
-            if (!map2.ContainsKey(expDate))
+            Dictionary<string, RuntimeLicenseViewModel> expDateMap = DemandExpDateMap(map, licenseName, version, licenseID, type);
+            if (!expDateMap.ContainsKey(expDate))
             {
-                map2[expDate] = model;
+                expDateMap[expDate] = model;
             }
         }
 
@@ -664,8 +664,8 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             string type, 
             string expDate)
         {
-            Dictionary<string, RuntimeLicenseViewModel> map2 = DemandExpDateMap(map, licenseName, version, licenseID, type);
-            if (!map2.ContainsKey(expDate))
+            Dictionary<string, RuntimeLicenseViewModel> expDateMap = DemandExpDateMap(map, licenseName, version, licenseID, type);
+            if (!expDateMap.ContainsKey(expDate))
             {
                 AddContent(instSet, accessor, item);
             }

@@ -157,8 +157,8 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
 
         private void GetConfigPath(out string configPath, out DirectoryInfo di)
         {
-            string tornetecInceRootCurrentInstSet = InstSetTornetec.RootDirectory.TrimEnd(new char[] { '\\', '/' });
-            configPath = tornetecInceRootCurrentInstSet + "\\Matlab\\Local";
+            string tornetecRoot = InstSetTornetec.RootDirectory.TrimEnd(new char[] { '\\', '/' });
+            configPath = tornetecRoot + "\\Matlab\\Local";
             di = new DirectoryInfo(configPath);
         }
 

@@ -50,7 +50,7 @@ namespace torneTec.SessionManagerGUI
                ApplicationState.GetInstance().OpenDumpInEditor = true;
                MessageHandler.GetInstance().WriteExceptionToLog("Internal: unrecoverable error caused by unhandled exception.", e.Exception, true);
                Window visibleWindow = this.MainWindow;
-               if ((object)visibleWindow == null || (!visibleWindow.IsActive))
+               if (visibleWindow == null || (!visibleWindow.IsActive))
                {
                    new Window() { ShowActivated = true, MaxHeight = 1, MaxWidth = 1 }.Show();
                }

@@ -131,8 +131,7 @@ namespace SessionManagerGUI
                 }
                 return IntPtr.Zero;
             }
-            var uiMessage = msg;
-            if (uiMessage == Win32.WM_COPYDATA)
+            if (msg == Win32.WM_COPYDATA)
             {
                 Win32.COPYDATASTRUCT copyData =
                     (Win32.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32.COPYDATASTRUCT));

@@ -99,9 +99,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
        {
            get
            {
-
-               List<RuntimeLicenseItem> ret = new List<RuntimeLicenseItem>((IEnumerable<RuntimeLicenseItem>)items);
-               return ret; 
+               return new List<RuntimeLicenseItem>(items);
            }
        }
 

@@ -281,7 +281,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
             {
                 return false;
             }
-            if ((RuntimeLicenseItem)other == null)
+            if (other == null)
             {
                 return false;
             }
@@ -370,7 +370,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
                 return false;
             }
             RuntimeLicenseItem item = obj as RuntimeLicenseItem;
-            if ((RuntimeLicenseItem)item == null)
+            if (item == null)
             {
                 return false;
             }
@@ -378,9 +378,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
             {
                 return true;
             }
-            RuntimeLicenseItem other = obj as RuntimeLicenseItem;
-            
-            return RuntimeLicenseItem.IsIdenticalByValue(this, other);
+            return RuntimeLicenseItem.IsIdenticalByValue(this, item);
         }
         private bool? isExpired = null;
 
@@ -403,7 +401,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
                 if (DateTime.TryParse(this.ExpirationDate, format, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out resultDateTime))
                 {
 
-                    expirationDate = (DateTime?)resultDateTime;
+                    expirationDate = resultDateTime;
                 }
                 else
                 {

@@ -21,12 +21,12 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
       if (current.Children.Count == 0)
       {
         if (current.IsSelected.HasValue)
-          current.IsSelected = (current.IsSelected == null) ? (Nullable<bool>)null : (Nullable<bool>)!((bool)current.IsSelected);
+          current.IsSelected = (current.IsSelected == null) ? null : !current.IsSelected;
       }
       else
       {
         if (current.IsSelected.HasValue)
-          current.IsSelected = (current.IsSelected == null) ? (Nullable<bool>)null : (Nullable<bool>)!((bool)current.IsSelected);
+          current.IsSelected = (current.IsSelected == null) ? null : !current.IsSelected;
         foreach (KeyDiskViewModel child in current.Children)
           InvertSelected(child);
       }

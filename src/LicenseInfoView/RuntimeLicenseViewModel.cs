@@ -241,9 +241,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
         {
             string uri = string.Format("pack://application:,,,/InstallationManager;component/Resources/{0}.png", image);
 
-            ImageSource ims = new ImageSourceConverter().ConvertFromString(uri)
-                 as ImageSource;
-            return ims;
+            return new ImageSourceConverter().ConvertFromString(uri) as ImageSource;
         }
 
         internal static void SetIsSelectedForAll(bool? selectStatus)

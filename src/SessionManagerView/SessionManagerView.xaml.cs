@@ -1024,7 +1024,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 foreach (InstallationSetInfo otherInstSet in InstallationSetInfos)
                 {
-                    if ((System.Object)otherInstSet != (System.Object)instSet && otherInstSet.IsRCPAndHIL)
+                    if (otherInstSet != instSet && otherInstSet.IsRCPAndHIL)
                     {
                         otherInstSet.IsActive = !isActive;
                     }

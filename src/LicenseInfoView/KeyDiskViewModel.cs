@@ -267,31 +267,31 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
     {
       if (checkAll.HasValue)
       {
-        bool isSignificant = checkAll.Value;
+        bool isChecked = checkAll.Value;
 
         foreach (KeyDiskViewModel kdvm in table)
         {
-          if (kdvm.isSelected != isSignificant)
+          if (kdvm.isSelected != isChecked)
           {
             switch (kdvm.Item.Kind)
             {
               case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.KeyFile:
-                kdvm.IsSelected = isSignificant;
-                if (isSignificant)
+                kdvm.IsSelected = isChecked;
+                if (isChecked)
                   InstallationKeyInfo.Add(kdvm);
                 else
                   InstallationKeyInfo.Remove(kdvm);
                 break;
               case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.RuntimeFile:
-                kdvm.IsSelected = isSignificant;
-                if (isSignificant)
+                kdvm.IsSelected = isChecked;
+                if (isChecked)
                   RuntimeLicenseInfo.Add(kdvm);
                 else
                   RuntimeLicenseInfo.Remove(kdvm);
                 break;
               case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.PizFile:
               case torneTec.SessionManagerGUI.LicenseKeyStore.FileKind.ZipFile:
-                kdvm.IsSelected = isSignificant;
+                kdvm.IsSelected = isChecked;
                 break;
             }
           }

@@ -28,6 +28,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
       catch (Exception e)
       {
         retval = false;
+        Valid = false;
         MessageHandler.GetInstance().WriteExceptionToLog(String.Format("Failed loading file as keys.dsp file: {0}", file), e, false);
       }
       return retval;
@@ -52,6 +53,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
       catch (Exception e)
       {
         retval = false;
+        Valid = false;
         MessageHandler.GetInstance().WriteExceptionToLog(String.Format("Failed loading file (one of many) as keys.dsp file: {0}", file), e, false);
       }
       return retval;

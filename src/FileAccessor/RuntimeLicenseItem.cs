@@ -354,7 +354,7 @@ namespace torneTec.SessionManagerGUI.FileAccessor
         /// <returns>The hash code as int.</returns>
         public override int GetHashCode()
         {
-            return this.LicenseFileLineNoWhiteSpace.GetHashCode();
+            return HashCode.Combine(this.Name, this.Version, this.Type, this.ExpirationDate, this.DongleNumber, this.Info);
         }
 
         /// <summary>

@@ -447,7 +447,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
       }
       catch (Exception x)
       {
-        MessageHandler.GetInstance().WriteExceptionToLog(string.Format("Failed writing runtime license file (license.dsp): ", diTemp.FullName), x, true);
+        MessageHandler.GetInstance().WriteExceptionToLog(string.Format("Failed writing runtime license file (license.dsp): '{0}'", diTemp.FullName), x, true);
         success = false;
       }
 
@@ -489,7 +489,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
       }
       catch (Exception x)
       {
-        MessageHandler.GetInstance().WriteExceptionToLog(string.Format("Failes writing keydisk file (keys.dsp): ", diTemp.FullName), x, true);
+        MessageHandler.GetInstance().WriteExceptionToLog(string.Format("Failes writing keydisk file (keys.dsp): '{0}'", diTemp.FullName), x, true);
         success = false;
       }
 

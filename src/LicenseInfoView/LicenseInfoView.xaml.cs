@@ -505,6 +505,11 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                     StopProgressBar();
                     ApplicationState.GetInstance().AppWindow.SetTabItemAccessibilityDuringInstallationManagerActionLicenses(true);
 
+                    if (pe.Error != null)
+                    {
+                        MessageHandler.GetInstance().WriteExceptionToLog("Refreshing available licenses failed.", pe.Error, true);
+                        success = false;
+                    }
                     if (success)
                     {
                         NotifyUserActionCompleted("Refreshing available licenses completed.");

@@ -423,7 +423,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             {
                 if (item.Valid && item.Kind == FileKind.RuntimeFile)
                 {
-                    RenewLicensesByFileImpl(item.LocalFullPath.FullName);
+                    retVal &= RenewLicensesByFileImpl(item.LocalFullPath.FullName);
                 }
             }
             
@@ -631,6 +631,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
             else
             {
                 MessageHandler.GetInstance().WriteToLog(string.Format("Adding licenses failed for file '{0}'", newLicenseFilePath), true);
+                retVal = false;
             }
             return retVal;
         }
@@ -761,6 +762,7 @@ namespace torneTec.SessionManagerGUI.LicenseInfoView
                 else
                 {
                     MessageHandler.GetInstance().WriteToLog(string.Format("Renew licenses failed for file '{0}'", licenseFilePath), true);
+                    retVal = false;
                 }
             }
             return retVal;

@@ -102,6 +102,11 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
 						},
 						(a, b) =>
 						{
+							if (b.Error != null)
+							{
+								MessageHandler.GetInstance().WriteExceptionToLog("Failed reading keystore to cache.", b.Error, true);
+								success = false;
+							}
 							this.Initialized = success;
 							if (success)
 							{
@@ -136,6 +141,11 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
 						},
 						(a, b) =>
 						{
+							if (b.Error != null)
+							{
+								MessageHandler.GetInstance().WriteExceptionToLog("Failed reading license files to cache.", b.Error, true);
+								success = false;
+							}
 							if (success)
 							{
 								MessageHandler.GetInstance().WriteToLog(String.Format("Finished reading license files to cache."), false);
@@ -168,6 +178,11 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
 							},
 							(a, b) =>
 							{
+								if (b.Error != null)
+								{
+									MessageHandler.GetInstance().WriteExceptionToLog("Failed reading license files to cache.", b.Error, true);
+									success = false;
+								}
 								if (success)
 								{
 									MessageHandler.GetInstance().WriteToLog(String.Format("Finished reading license files to cache."), false);
@@ -308,7 +323,7 @@ namespace torneTec.SessionManagerGUI.LicenseKeyStore
 				KeyStoreItems.Add(guid, newItem);
 				UniqueKeyStoreFiles.Add(newItem.Checksum, newItem);
 			}
-			return guid;
+			return ok ? guid : null;
 		}
 
 		internal void SaveToFile(KeyStoreItem item)

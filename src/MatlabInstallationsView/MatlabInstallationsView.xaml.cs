@@ -204,7 +204,7 @@ namespace torneTec.SessionManagerGUI.MatlabInstallationsView
 
             if (this.MruMatlabPaths.Count > 0)
             {
-                this.comboBox_MatlabPath.Text = this.MruMatlabPaths[0];
+                this.comboBox_MatlabPath.Text = this.MruMatlabPaths[this.MruMatlabPaths.Count - 1];
             }
         }
 

@@ -237,6 +237,7 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 this.MatlabIntegration.SaveChanges();
 
                 this.OnPropertyChanged("IsChecked");
+                this.isPreferred = null;
                 this.OnPropertyChanged("IsPreferred");
             }
             catch (Exception ex)

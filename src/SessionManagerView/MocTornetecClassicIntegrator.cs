@@ -1,5 +1,6 @@
 namespace torneTec.SessionManagerGUI.SessionManagerView
 {
+using System;
 using System.IO;
     using System.Text;
 using torneTec.SessionManagerGUI.Properties;
@@ -54,8 +55,9 @@ using torneTec.SessionManagerInterfaces;
                         this.CreateConfigFile(Resources.mlcon_2_2_config, this.MocRoot, configPath + @"\ml_2_2_config.m");
                     }
                 }
-                catch
+                catch (Exception exc)
                 {
+                    MessageHandler.GetInstance().WriteToLogAndDisplay(Resources.Msg_UnknownReason + " " + exc.Message, Resources.IM_CaptionInstallationManager, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error, true);
                 }
             }
             else
@@ -79,12 +81,11 @@ using torneTec.SessionManagerInterfaces;
                 fi.Delete();
             }
 
-            // Obtain and fill the configuration file.
-            StreamWriter sw = fi.AppendText();
-            sw.Write(fileContent.Replace("§§§", rootDir));
-
-            // Close it.
-            sw.Close();
+            // Obtain and fill the configuration file, and close it.
+            using (StreamWriter sw = fi.AppendText())
+            {
+                sw.Write(fileContent.Replace("§§§", rootDir));
+            }
         }
 
         /// <summary>
@@ -142,8 +143,9 @@ using torneTec.SessionManagerInterfaces;
                         fiIntegCmp.Delete();
                     }
                 }
-                catch
+                catch (Exception exc)
                 {
+                    MessageHandler.GetInstance().WriteToLogAndDisplay(Resources.Msg_UnknownReason + " " + exc.Message, Resources.IM_CaptionInstallationManager, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error, true);
                 }
             }
             else
@@ -221,6 +223,11 @@ using torneTec.SessionManagerInterfaces;
             {
                 sb.AppendLine(Resources.Msg_UnknownReason);
                 retVal = false;
+            }
+
+            if (!retVal)
+            {
+                MessageHandler.GetInstance().WriteToLog(sb.ToString(), true);
             }
 
             return retVal;

@@ -431,7 +431,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     }
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                MessageHandler.GetInstance().WriteExceptionToLog("Failed to query the MATLAB installations associated with the active torneTec release.", exc, true);
+            }
 
             foreach (MatlabIntegrationInfo mInfo in mInfoList)
             {

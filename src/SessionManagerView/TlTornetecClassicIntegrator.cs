@@ -48,9 +48,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     WriteInstallationSetRoot(configPath + "\\tl_3_2_InstallationSetRoot.txt", TargetLinkRoot);
                 }
             }
-            catch
+            catch (Exception exc)
             {
                 // This catch is required, since sometimes the license installation fails, due to locked .m files.
+                MessageHandler.GetInstance().WriteToLogAndDisplay(Resources.Msg_UnknownReason + " " + exc.Message, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Error, true);
             }
         }
 
@@ -61,9 +62,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 fi.Delete();
             }
-            StreamWriter stream = fi.AppendText();
-            stream.Write(instSetRoot);
-            stream.Close();
+            using (StreamWriter stream = fi.AppendText())
+            {
+                stream.Write(instSetRoot);
+            }
         }
 
         private void CreateConfigFile(string fileContent, string rootDir, string configPath)
@@ -75,9 +77,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                 fi.Delete();
             }
 
-            StreamWriter stream = fi.AppendText();
-            stream.Write(fileContent.Replace("§§§", rootDir));
-            stream.Close();
+            using (StreamWriter stream = fi.AppendText())
+            {
+                stream.Write(fileContent.Replace("§§§", rootDir));
+            }
         }
 
         /// <summary>
@@ -149,9 +152,10 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
                     fiInstSet.Delete();
                 }
             }
-            catch
+            catch (Exception exc)
             {
                 // This catch is required, since sometimes the license installation fails, due to locked .m files.
+                MessageHandler.GetInstance().WriteToLogAndDisplay(Resources.Msg_UnknownReason + " " + exc.Message, Resources.IM_CaptionInstallationManager, MessageBoxButton.OK, MessageBoxImage.Error, true);
             }
         }
 
@@ -218,6 +222,11 @@ namespace torneTec.SessionManagerGUI.SessionManagerView
             {
                 sb.AppendLine(Resources.Msg_UnknownReason);
                 retVal = false;
+            }
+
+            if (!retVal)
+            {
+                MessageHandler.GetInstance().WriteToLog(sb.ToString(), true);
             }
 
             return retVal;

@@ -41,7 +41,7 @@ namespace torneTec.SessionManagerGUI.Utils
 
                         SystemService.AddModifyRightForEveryone(licFileBackupDir);
 
-                        if (!Directory.Exists(subFolderPrefix))
+                        if (!Directory.Exists(Path.Combine(licFileBackupDir.FullName, subFolderPrefix)))
                         {
                             prefixDirectory = licFileBackupDir.CreateSubdirectory(subFolderPrefix);
                             SystemService.AddModifyRightForEveryone(prefixDirectory);
@@ -63,7 +63,9 @@ namespace torneTec.SessionManagerGUI.Utils
             }
             if (!result)
             {
-                subFolderPrefix = string.Empty;
+                returnValue = string.Empty;
+                ApplicationState.GetInstance().LicenseBaselines.Remove(timeStamp);
+                SaveBaseLines();
             }
             return returnValue;
         }
@@ -80,6 +82,7 @@ namespace torneTec.SessionManagerGUI.Utils
         public static bool Restore(DateTime timeStamp)
         {
             ISessionManager sm = ApplicationState.GetInstance().SessionManager;
+            bool result = true;
 
             string timeString = string.Format("{0:yyyy-MM-dd hh-mm-ss-tt}", timeStamp);
 
@@ -116,25 +119,29 @@ namespace torneTec.SessionManagerGUI.Utils
                                 else
                                 {
                                     MessageHandler.GetInstance().WriteToLog(String.Format("Could not restore ({2}): '{0}''{1}'", currentInstSet.DisplayName, fileName, licenseFileName), true);
+                                    result = false;
                                 }
                             }
                             else
                             {
                                 MessageHandler.GetInstance().WriteToLog(String.Format("Could not restore: '{0}''{1}''{2}'", currentInstSet.DisplayName, fileName, timeString), true);
+                                result = false;
                             }
                         }
                         else
                         {
                             MessageHandler.GetInstance().WriteToLog(String.Format("Could not restore ({2}): '{0}''{1}'", currentInstSet.DisplayName, fileName, backupFolderName), true);
+                            result = false;
                         }
                     }
                     catch (Exception exc)
                     {
                         MessageHandler.GetInstance().WriteExceptionToLog(string.Format("Failed to restore file: '{0}'", fileName), exc, true);
+                        result = false;
                     }
                 }
             }
-            return true;
+            return result;
         }
 
         internal static DateTime? TimeStampToDateTime(string timeStamp)

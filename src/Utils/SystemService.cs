@@ -25,6 +25,10 @@ namespace torneTec.SessionManagerGUI.Utils
          internal   static extern IntPtr GetCurrentProcess();
 
 
+        [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
+         internal   static extern bool CloseHandle(IntPtr h);
+
+
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
          internal   static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
 
@@ -127,9 +131,11 @@ namespace torneTec.SessionManagerGUI.Utils
             ok = ok && LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid);
             ok = ok && AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
             ok = ok && ExitWindowsEx(flg, 0);
+            System.ComponentModel.Win32Exception failure = new System.ComponentModel.Win32Exception();
+            CloseHandle(htok);
             if (!ok)
             {
-                throw new System.ComponentModel.Win32Exception();
+                throw failure;
             }
          }
 

@@ -66,6 +66,7 @@ namespace InstallationManager.Tests
                 Assert.True(duplicate);
                 Assert.Equal(licenseId, copyId);
                 string brokenId = keyStore.Add(broken, out duplicate);
+                Assert.Null(keyStore.Add(Path.Combine(folder, "gone", "license.dsp"), out duplicate));
 
                 Assert.Equal(FileKind.RuntimeFile, keyStore.GetById(licenseId).Kind);
                 KeyStoreItem zipItem = keyStore.GetById(zipId);

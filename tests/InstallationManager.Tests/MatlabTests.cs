@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using torneTec.Common.Matlab;
+using torneTec.SessionManager.Logging;
 using torneTec.SessionManagerGUI;
 using torneTec.SessionManagerGUI.MatlabInstallationsView;
 using torneTec.SessionManagerGUI.SessionManagerView;
@@ -56,6 +57,12 @@ namespace InstallationManager.Tests
                 TestEnvironment.Set(Path.Combine(folder, "sd"), "SystemDesk", "3.0"));
             var sets = server.InstallationSets.ToList();
             string config = classicRoot + "\\Matlab\\Local";
+
+            // without its config folder the classic installation cannot be modified, and the log says why
+            Assert.False(new TlTornetecClassicIntegrator(sets[0], new InstallationSetInfo(sets[1])).CanModifyTornetecClassicAccordingly());
+            Assert.False(new MocTornetecClassicIntegrator(sets[0], new InstallationSetInfo(sets[2])).CanModifyTornetecClassicAccordingly());
+            string reason = string.Format(torneTec.SessionManagerGUI.Properties.Resources.Msg_FolderDoesNotExist, config);
+            Assert.Equal(3, File.ReadAllText(LogItemServer.GetInstance().LogFilePath).Split(reason).Length);
             Directory.CreateDirectory(config);
 
             var tl = new TornetecClassicInfo(sets[0], new InstallationSetInfo(sets[1]));

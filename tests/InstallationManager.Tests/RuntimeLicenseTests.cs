@@ -66,6 +66,14 @@ namespace InstallationManager.Tests
             Assert.Equal(RuntimeLicenseItem.LicenseType.Free, items[2].Type);
             Assert.True(items[2].IsPermanent);
 
+            // the same license in another line form is equal, with the same hash code
+            string demo = Path.Combine(TestEnvironment.NewFolder(), "license.dsp");
+            File.WriteAllLines(demo, new[] { Line("MATLAB", "2030-12-31", "#W1234", "vs 7.4", "DEMO") });
+            var other = new RuntimeLicenseFileAccessor();
+            Assert.True(other.TryLoad(demo));
+            Assert.Equal(items[0], other.RuntimeLicenseItems[0]);
+            Assert.Equal(items[0].GetHashCode(), other.RuntimeLicenseItems[0].GetHashCode());
+
             Assert.True(accessor.Save());
             Assert.Equal(new[]
             {
@@ -173,6 +181,7 @@ namespace InstallationManager.Tests
             File.WriteAllLines(set.LicenseFilePaths.Single(), new[] { Line("Changed", "", "#W1") });
 
             Assert.True(LicenseBackupManager.Restore(ApplicationState.GetInstance().LicenseBaselines.Last()));
+            Assert.False(LicenseBackupManager.Restore(ApplicationState.GetInstance().LicenseBaselines.Last().AddDays(-1)));
             RuntimeLicenseViewModel.RefreshForRestore();
 
             Assert.Equal(new[] { Line("A", "", "#W1") }, LicenseLines(set));
